@@ -149,6 +149,7 @@ namespace CatUIPanel.UI
             if (!InGame) return;
 
             LauncherButton.Update(ToggleFromLauncher);
+            if (Input.GetKeyDown(KeyCode.F9)) ToggleFromLauncher();   // the hotkey the title names
 
             if (pending)
             {
