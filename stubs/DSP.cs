@@ -1,6 +1,7 @@
 // Stand-in for Dyson Sphere Program's own classes (host), and GameHost: the host's part that the
 // example and the tests play (start a game that builds the UI the mod copies, frames, keys, language, clicks).
 using System;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UI;
@@ -102,7 +103,6 @@ public static class GameHost
         var shot = game.gameMenu.buttonS = Add<UIButton>("button-s", game.gameMenu.transform, typeof(Image), typeof(Button), typeof(Localizer));
         ((RectTransform)shot.transform).sizeDelta = new Vector2(40f, 40f);
         ((RectTransform)shot.transform).anchoredPosition = new Vector2(-60f, 80f);
-        shot.tips.tipTitle = "截图";
         Add<Image>("icon", shot.transform);
 
         var windows = Add<RectTransform>("Windows", game.transform);
@@ -123,11 +123,7 @@ public static class GameHost
 
     static T Add<T>(string name, Transform parent, params Type[] more) where T : Component
     {
-        var types = new Type[more.Length + 2];
-        types[0] = typeof(RectTransform);
-        types[1] = typeof(T);
-        more.CopyTo(types, 2);
-        var go = new GameObject(name, types);
+        var go = new GameObject(name, new[] { typeof(RectTransform), typeof(T) }.Concat(more).ToArray());
         go.transform.SetParent(parent, false);
         return go.GetComponent<T>();
     }
