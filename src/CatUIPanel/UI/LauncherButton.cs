@@ -104,8 +104,7 @@ internal static class LauncherButton
             root.SetActive(photoRect.gameObject.activeSelf);
 
         // Above the screenshot button: three quarters of its scaled height plus the configured gap. | 位于截图按钮上方: 缩放后高度的四分之三再加配置的间距。
-        var r = photoRect.rect;
-        var yDistance = r.height * photoRect.localScale.y * 0.75f + Plugin.LauncherOffsetY.Value;
+        var yDistance = photoRect.rect.height * photoRect.localScale.y * 0.75f + Plugin.LauncherOffsetY.Value;
 
         rect.anchoredPosition = photoRect.anchoredPosition + new Vector2(
             Plugin.LauncherOffsetX.Value,

@@ -21,7 +21,7 @@ namespace CatUIPanel.UI
         const float ContentMinWidth = 460f;
         const float RowSpacing = 12f;     // vertical gap between stack rows
         const float ButtonHeight = 30f;
-        const float BottomPad = 24f;      // padding added to a measured tab label width
+        const float TabLabelPad = 24f;    // padding added to a measured tab label width
         const int BodyFontSize = 15;      // checkbox / label body text
         const int ButtonFontSize = 14;    // plain button text
 
@@ -114,7 +114,7 @@ namespace CatUIPanel.UI
             foreach (PageView v in views)
             {
                 string text = v.Page != null ? L10n.Pick(v.Page.TitleZh, v.Page.TitleEn) : "";
-                tabWidth = Mathf.Max(tabWidth, MeasureTabWidth(text) + BottomPad);
+                tabWidth = Mathf.Max(tabWidth, MeasureTabWidth(text) + TabLabelPad);
             }
             float left = TabLeft + tabWidth + SidePad;
             foreach (PageView v in views)
@@ -308,7 +308,7 @@ namespace CatUIPanel.UI
 
             // The tab column is sized to its widest title; pages start past it.
             float tabWidth = TabWidth;
-            foreach (Page p in UIPanel.Pages) tabWidth = Mathf.Max(tabWidth, MeasureTabWidth(p.Title) + BottomPad);
+            foreach (Page p in UIPanel.Pages) tabWidth = Mathf.Max(tabWidth, MeasureTabWidth(p.Title) + TabLabelPad);
             float contentLeft = TabLeft + tabWidth + SidePad;
             float contentW = ContentMinWidth;
 
@@ -325,9 +325,8 @@ namespace CatUIPanel.UI
             foreach (Page page in UIPanel.Pages)
             {
                 PageView view = new PageView { Page = page };
-                PageView captured = view;
                 view.Tab = Widgets.CreateTabButton(bodyHostRt, page.Title, TabLeft, tabY, tabWidth, TabHeight,
-                    () => { ShowPage(captured); SyncCheckboxes(); });
+                    () => { ShowPage(view); SyncCheckboxes(); });
                 BindText(view.Tab.transform.Find("Text")?.GetComponent<Text>(), page.TitleZh, page.TitleEn);
                 tabY += TabHeight + TabSpacing;
 
@@ -401,13 +400,12 @@ namespace CatUIPanel.UI
         {
             if (panel == null) return;
             float top = 0f;
-            Transform pt = panel.transform;
-            for (int i = 0; i < pt.childCount; i++)
+            for (int i = 0; i < panel.childCount; i++)
             {
-                Transform c = pt.GetChild(i);
+                Transform c = panel.GetChild(i);
                 if (!c.name.StartsWith("cat-", StringComparison.Ordinal) || !(c is RectTransform)) continue;
                 float h = Widgets.MeasureStackRowHeight(c);
-                Widgets.PlaceTopLeft(c, contentLeft, top, pt);
+                Widgets.PlaceTopLeft(c, contentLeft, top, panel);
                 top += h + RowSpacing;
             }
         }
