@@ -48,7 +48,7 @@ public sealed class ModTests : IDisposable
         return (x, y);
     }
 
-    // ---- the jobs -----------------------------------------------------------
+    // ---- what the mod does -------------------------------------------------
 
     [Fact]
     public void Load_BindsTheOffsets_PatchesTheGame_AndUnpatchesOnDestroy()
@@ -237,7 +237,7 @@ public sealed class ModTests : IDisposable
         Assert.True(Window.sizeDelta.x > frameWidth);
     }
 
-    // ---- the rules the jobs rest on ----------------------------------------
+    // ---- the rules it rests on ---------------------------------------------
 
     [Fact]
     public void Api_RejectsAnEmptyKeyAndNulls_AndGivesTheSamePageForAKey()

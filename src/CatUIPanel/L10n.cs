@@ -50,7 +50,7 @@ public static class L10n
                 return Localization.CurrentLanguageLCID;
             return DSPGame.globalOption.languageLCID;
         }
-        catch { /* Loading | 加载极早段 */ }
+        catch { /* Very early in loading | 加载极早段 */ }
         var cul = CultureInfo.CurrentUICulture.LCID;
         return (cul & 0x3FF) == 0x04 ? 2052 : 1033;
     }

@@ -77,7 +77,7 @@ public static class UIPanel
     {
         if (string.IsNullOrEmpty(key)) throw new ArgumentException("Page key must not be empty", nameof(key));
         var existing = FindPage(key);
-        if (existing != null) return existing;   // Repeat login, no more new ones | 重复登记, 不再新建
+        if (existing != null) return existing;   // Registered again: no new page | 重复登记, 不再新建
         var page = new Page(key, titleZh, titleEn);
         Pages.Add(page);
         Revision++;
